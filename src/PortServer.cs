@@ -74,15 +74,23 @@ namespace SolnoBex {
 		}
 
 		protected void Write() {
-			serialPort.WriteLine("");
+			try {
+				serialPort.WriteLine("");
+			} catch (TimeoutException) {
+			}
 			while (running) {
-				Thread.Sleep(writeDelay);
-				if (input == null) break;
-				lock (input) {
-					while (input.Count > 0) {
-						object message = input.Dequeue();
-						serialPort.WriteLine(message.ToString());
+				try {
+					Thread.Sleep(writeDelay);
+					if (input == null) break;
+					lock (input) {
+						while (input.Count > 0) {
+							object message = input.Peek();
+							serialPort.WriteLine(message.ToString());
+							input.Dequeue();
+						}
 					}
+				} catch (TimeoutException) {
+					continue;
 				}
 			}
 			Console.WriteLine(serialPort.PortName + ": Write thread closed!");
@@ -343,7 +351,7 @@ namespace SolnoBex {
 				}
 			} finally {
 				running = false;
-				writer.Flush();
+				writer.Close();
 				writer = null;
 				reader = null;
 			}
@@ -359,8 +367,14 @@ namespace SolnoBex {
 		}
 
 		public void Write(string message) {
-			writer.WriteLine(message);
-			writer.Flush();
+			StreamWriter writer = this.writer;
+			if (writer == null) return;
+			try {
+				writer.WriteLine(message);
+				writer.Flush();
+			} catch (IOException) {
+			} catch (ObjectDisposedException) {
+			}
 		}
 		
 		public void Announce(string message) {

@@ -134,6 +134,19 @@ namespace SolnoBex {
 		}
 
 		[Fact]
+		public void ClientThatResetsIsNeitherGreetedNorWrittenToWithAnException() {
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			TcpClient client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+			client.LingerState = new LingerOption(true, 0);
+			client.Close();
+			Connection connection = new Connection(listener.AcceptSocket(), fixture.Server);
+			listener.Stop();
+			ServerFixture.Until(() => !connection.Running);
+			connection.Write("temperature 21");
+		}
+
+		[Fact]
 		public void AnnounceSendsTheAnnouncementToItsClient() {
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -157,6 +170,29 @@ namespace SolnoBex {
 				Assert.False(serial.Running);
 				Assert.False(port.IsOpen);
 			} finally {
+				cable.Kill();
+			}
+		}
+
+		[Fact]
+		public void LinesWaitForADeviceThatStopsTakingDataAndNoneIsLost() {
+			string end = ServerFixture.PortName + ".2";
+			Process cable = ServerFixture.Cable(end);
+			Rs232Client serial = new Rs232Client(new SerialPort(end));
+			try {
+				lock (serial.Input) {
+					for (int i = 0; i < 2000; i++) serial.Input.Enqueue(new string('x', 100) + " " + i);
+					serial.Input.Enqueue("end");
+				}
+				Thread.Sleep(3 * serial.WriteTimeout);
+				using StreamReader device = new StreamReader(new FileStream(end + ".device", FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+				string line;
+				int lines = 0;
+				while ((line = ServerFixture.Line(device)) != "end")
+					Assert.Equal(new string('x', 100) + " " + lines++, line);
+				Assert.Equal(2000, lines);
+			} finally {
+				serial.Disconnect();
 				cable.Kill();
 			}
 		}
