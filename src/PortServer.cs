@@ -17,7 +17,7 @@ namespace SolnoBex {
         public static void Main() {
             ServerCore serverCore = new ServerCore(Rs232Client.CreateInstance());
             while (serverCore.Running) {
-                System.Threading.Thread.Sleep(10000);
+                Thread.Sleep(10000);
             }
         }
 	}
