@@ -198,7 +198,7 @@ namespace SolnoBex {
 	
 	
 	/// <summary>
-	/// ServerSocket listens to the incoming client. Whenever a connection occurs,
+	/// ServerCore listens to the incoming client. Whenever a connection occurs,
 	/// it creates a Connection object.
 	/// </summary>
     class ServerCore {
